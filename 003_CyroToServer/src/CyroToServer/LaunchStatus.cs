@@ -1,0 +1,10 @@
+namespace CyroTo.Server;
+
+public enum LaunchStatus
+{
+    Bound,
+
+    AlreadyRunning,
+
+    NoPortAvailable,
+}
