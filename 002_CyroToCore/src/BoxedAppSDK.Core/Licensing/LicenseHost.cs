@@ -32,17 +32,17 @@ public static class LicenseHost
         var client = new LicenseClient(transport ?? new LicenseHttpClient(), deviceKey, trust, stateKey);
 
         var hwSource = HwComponentSource.ForCurrentOs();
-        Func<IReadOnlyDictionary<string, object?>>? collectMetrics = config.SendMetrics ? () => SystemMetrics.Collect(AppVersion.Current) : null;
-        return new LicenseAgent(client, storage, trust, () => BuildInput(hwSource.Collect()), onState, onError: onError, collectMetrics: collectMetrics);
+        Func<IReadOnlyDictionary<string, object>?>? meta = config.SendMetrics ? () => SystemMetrics.Collect(AppVersion.Current) : null;
+        return new LicenseAgent(client, storage, trust, () => BuildInput(hwSource.Collect()), onState, onError: onError, meta: meta);
     }
 
     static EnrollInput BuildInput(HwComponents hw) => new(
         Hw: hw,
-        OsBuild: "1.0",
-        DistroId: "1.0",
-        Os: OsName(),
-        OsVersion: Environment.OSVersion.Version.ToString(),
-        SdkVersion: AppVersion.Current);
+        EulaVer: "1.0",
+        EulaPrivacyVer: "1.0",
+        HostOs: OsName(),
+        HostOsVersion: Environment.OSVersion.Version.ToString(),
+        DriverVersion: AppVersion.Current);
 
     static string OsName() => OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : OperatingSystem.IsLinux() ? "linux" : "unknown";
 }

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.RegularExpressions;
-using CyroTo.Core.Services;
 
 namespace CyroTo.Core.Update;
 

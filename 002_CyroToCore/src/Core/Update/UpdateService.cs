@@ -1,4 +1,3 @@
-using CyroTo.Core.Services;
 
 namespace CyroTo.Core.Update;
 

@@ -4,5 +4,5 @@ public enum TransceiverKind { Unknown = 0, Sfp, SfpPlus, SfpDd, Qsfp, Qsfp28, Qs
 
 public sealed record TransceiverInfo(string Vendor, string PartNumber, string SerialNumber, TransceiverKind Kind);
 public sealed record OperationProgress(string Operation, int Percent, string Message);
-public sealed record DeviceCapabilities(string AccessKind, bool SelfValidating, bool PagedMemory,
-    IReadOnlyList<string> MemoryBanks, int MaxTransferBytes, IReadOnlyList<string> ModuleTypes, IReadOnlyList<string> Warnings, bool CageControl = false);
+public sealed record DeviceCapabilities(string Protocol, bool SelfValidatingWrites, bool RawI2cAccess,
+    IReadOnlyList<string> KnownDevices, int MaxTransferBytes, IReadOnlyList<string> SupportedModuleTypes, IReadOnlyList<string> KnownHardwareWarnings, bool HasPowerControl = false);

@@ -37,7 +37,7 @@ public static class EntitlementPolicy
     public static bool HasTermRights(LicenseState? license) =>
         license is not null
         && !string.Equals(license.Tier, "start", StringComparison.Ordinal)
-        && license.Status is LicenseStatus.Free or LicenseStatus.ValidTerm or LicenseStatus.Suspended;
+        && license.Status is LicenseStatus.Active or LicenseStatus.Grace or LicenseStatus.Suspended;
 
     /// <summary>
     /// Форм-фактор, по которому судится запись: для пустого носителя — по байту идентификатора цели (SFF-8024), иначе — прочитанный.

@@ -56,7 +56,7 @@ public sealed class LicenseClient
     private long _verifiedServerTime;
     private readonly object _timeLock = new();
 
-    internal (long Revision, long Time) VerifiedTime
+    internal (long Rev, long Unix) VerifiedTime
     {
         get { lock (_timeLock) return (_timeRevision, _verifiedServerTime); }
     }

@@ -56,7 +56,7 @@ public static class LicenseVerifier
         try
         {
             if (parts.EnumerateObject().Any() &&
-                (hardware is null || !MatchesHardware(parts, HwVector.Build(hardware, stateKey).Local)))
+                (hardware is null || !MatchesHardware(parts, HwVector.Build(hardware, stateKey).file)))
                 throw Fault("license-hardware-binding");
         }
         catch (FormatException) { throw Fault("license-hardware-schema"); }
