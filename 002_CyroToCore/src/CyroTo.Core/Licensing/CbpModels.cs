@@ -12,7 +12,7 @@ public sealed record CblLicense(
     JsonElement Base, JsonElement? Term, JsonElement Lim,
     JsonElement Hw, JsonElement Payload)
 {
-    public bool HasTerm => Kind == "term";
+    public bool HasTerm => Term is not null;
 
     /// <summary>Parse a CblLicense from raw JSON. Missing OPTIONAL fields default; missing
     /// claims map to null / empty elements (validated later by the verifier).</summary>
