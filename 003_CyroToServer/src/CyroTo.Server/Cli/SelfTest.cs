@@ -29,7 +29,7 @@ internal static class SelfTest
         var p = devices.RequireActive();
         r.Ok($"Подключено за {sw.ElapsedMilliseconds} мс: {info.Model} ({info.Transport}), id {info.Id}");
         var caps = p.Capabilities;
-        r.Line($"Доступ: {caps.AccessKind}, транзакция до {caps.MaxTransferBytes} Б, клетка: {(caps.CageControl ? "да" : "нет")}, " +
+        r.Line($"Доступ: {caps.Protocol}, транзакция до {caps.MaxTransferBytes} Б, клетка: {(caps.HasPowerControl ? "да" : "нет")}, " +
                $"проба присутствия: {(p.Presence is null ? "нет" : "да")}");
 
         try
@@ -77,7 +77,7 @@ internal static class SelfTest
             if (kind == TransceiverKind.Unknown)
             {
                 r.Warn($"Неизвестный идентификатор A0[0] = 0x{ident:X2}: проверка как у EEPROM с картой A0h (SFF-8472)");
-                kind = TransceiverKind.Sff8472;
+                kind = TransceiverKind.Sfp;
             }
             var paged = IsPaged(kind);
 
@@ -336,8 +336,8 @@ internal static class SelfTest
     }
 
     private static bool IsPaged(TransceiverKind k) =>
-        k is TransceiverKind.Sff8436 or TransceiverKind.Qsfp1
-           or TransceiverKind.Cmis4 or TransceiverKind.Osfp
+        k is TransceiverKind.Qsfp or TransceiverKind.Qsfp28 or TransceiverKind.Qsfp56
+           or TransceiverKind.QsfpDd or TransceiverKind.Osfp
            or TransceiverKind.SfpDd;
 
     private static string Family(TransceiverKind k) => IsPaged(k) ? "paged" : k.ToString();
@@ -345,10 +345,10 @@ internal static class SelfTest
     private static string SlotName(TransceiverKind k) => k switch
     {
         TransceiverKind.Gbic => "GBIC",
-        TransceiverKind.Sff8472 or TransceiverKind.Sff8079 => "SFP",
+        TransceiverKind.Sfp or TransceiverKind.SfpPlus => "SFP",
         TransceiverKind.Xfp => "XFP",
-        TransceiverKind.Sff8436 or TransceiverKind.Qsfp1 => "QSFP",
-        TransceiverKind.Cmis4 => "QSFP-DD",
+        TransceiverKind.Qsfp or TransceiverKind.Qsfp28 or TransceiverKind.Qsfp56 => "QSFP",
+        TransceiverKind.QsfpDd => "QSFP-DD",
         TransceiverKind.Osfp => "OSFP",
         TransceiverKind.SfpDd => "SFP-DD",
         _ => "SFP",
