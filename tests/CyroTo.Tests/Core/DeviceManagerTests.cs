@@ -8,6 +8,7 @@ using CyroTo.Tests.Fakes;
 
 namespace CyroTo.Tests.Core;
 
+[Collection("settings file")]
 public class DeviceManagerTests
 {
     [Fact]
@@ -85,20 +86,17 @@ public class DeviceManagerTests
     [Fact]
     public void Settings_survive_save_and_load_and_a_broken_file_gives_defaults()
     {
-        lock (ConfigFile.Gate)
-        {
-            var config = new AppConfig { Port = 28000, DefaultDeviceId = "whistle:COM3", I2cSpeed = "Fast400k", LastUpdateCheckUtc = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc) };
-            config.Save();
-            var loaded = AppConfig.Load();
-            Assert.Equal((28000, "whistle:COM3", I2cSpeed.Fast400k, config.LastUpdateCheckUtc), (loaded.Port, loaded.DefaultDeviceId, loaded.ParseI2cSpeed(), loaded.LastUpdateCheckUtc));
-            Assert.Equal("http://localhost:28001/", loaded.UrlFor(28001));
+        var config = new AppConfig { Port = 28000, DefaultDeviceId = "whistle:COM3", I2cSpeed = "Fast400k", LastUpdateCheckUtc = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc) };
+        config.Save();
+        var loaded = AppConfig.Load();
+        Assert.Equal((28000, "whistle:COM3", I2cSpeed.Fast400k, config.LastUpdateCheckUtc), (loaded.Port, loaded.DefaultDeviceId, loaded.ParseI2cSpeed(), loaded.LastUpdateCheckUtc));
+        Assert.Equal("http://localhost:28001/", loaded.UrlFor(28001));
 
-            File.WriteAllText(Path.Combine(AppConfig.ConfigDirectory, "config.json"), "{ broken");
-            var defaults = AppConfig.Load();
-            Assert.Equal((27180, true, true, 10), (defaults.Port, defaults.LicenseEnforcement, defaults.PortDetect, defaults.PortDetectSeconds));
-            Assert.Equal(I2cSpeed.Standard100k, new AppConfig { I2cSpeed = "fast" }.ParseI2cSpeed());
-            File.Delete(Path.Combine(AppConfig.ConfigDirectory, "config.json"));
-        }
+        File.WriteAllText(Path.Combine(AppConfig.ConfigDirectory, "config.json"), "{ broken");
+        var defaults = AppConfig.Load();
+        Assert.Equal((27180, true, true, 10), (defaults.Port, defaults.LicenseEnforcement, defaults.PortDetect, defaults.PortDetectSeconds));
+        Assert.Equal(I2cSpeed.Standard100k, new AppConfig { I2cSpeed = "fast" }.ParseI2cSpeed());
+        File.Delete(Path.Combine(AppConfig.ConfigDirectory, "config.json"));
     }
 
     [Fact]
@@ -134,10 +132,4 @@ public class DeviceManagerTests
         Assert.NotNull(LicenseHost.TryCreate(new AppConfig(), states.Add, transport: new RefusingLicenseTransport(), trust: server.NewTrust(), storageDir: dir.Path));
         Assert.Empty(states);
     }
-}
-
-/// <summary>Tests that touch the settings file take this lock.</summary>
-internal static class ConfigFile
-{
-    public static readonly object Gate = new();
 }
