@@ -222,7 +222,7 @@ public sealed class ServerHost
         var server = new RpcServer(_devices, _dslState);
         // The licence agent is wired before the server loop starts.
         var runtime = new LicenseRuntime(
-            _devices, _config, onChanged: s => LicenseReported?.Invoke(s));
+            _devices, _config, onState: s => LicenseReported?.Invoke(s));
         runtime.Attach(_dslState);
         _licenseAgent = runtime.Agent;
         if (_licenseAgent is not null)

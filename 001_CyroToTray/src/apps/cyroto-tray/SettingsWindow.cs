@@ -344,7 +344,7 @@ public sealed class SettingsWindow : Window
 
         // Theme and language.
         var look = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
-        var language = new LanguagePicker(hydrate: true);
+        var language = new LanguagePicker(stretch: true);
         language.SetValue(Grid.ColumnProperty, 1);
         look.Children.Add(new ThemeSwitch { Margin = new Thickness(0, 0, 10, 0) });
         look.Children.Add(language);

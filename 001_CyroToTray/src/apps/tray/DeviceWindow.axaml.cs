@@ -5,7 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using CyroTo.Core.Config;
-using CyroTo.Core.DeviceManager;
+using CyroTo.Core;
 using CyroTo.Core.Drivers;
 using CyroTo.Tray.Rpc;
 using CyroTo.Tray.Ui;
