@@ -81,16 +81,22 @@ public sealed class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            _desktop = desktop;
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            _config = AppConfig.Load();
-            if (_config.UiLanguage is { } language) Loc.Set(language);
-            Server = new ServerHost(_config);
-            Server.LicenseReported += OnLicense;
-            Tray = CreateTray();
-            Started = StartAsync(ShowWindowOnStart || !_config.StartMinimizedToTray && !LaunchedByAutostart);
+            Launch(desktop);
         }
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>Settings, language, the service, the tray icon and — for --window or unless kept in the tray — the status window.</summary>
+    internal void Launch(IClassicDesktopStyleApplicationLifetime? desktop)
+    {
+        _desktop = desktop;
+        _config = AppConfig.Load();
+        if (_config.UiLanguage is { } language) Loc.Set(language);
+        Server = new ServerHost(_config);
+        Server.LicenseReported += OnLicense;
+        Tray = CreateTray();
+        Started = StartAsync(ShowWindowOnStart || !_config.StartMinimizedToTray && !LaunchedByAutostart);
     }
 
     private void FollowTheme() => RequestedThemeVariant = Palette.IsLight ? ThemeVariant.Light : ThemeVariant.Dark;

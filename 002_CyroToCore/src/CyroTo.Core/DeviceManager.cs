@@ -24,7 +24,7 @@ public sealed class DeviceManager : IAsyncDisposable
 {
     private static readonly DeviceSupport[] Types =
     [
-        new("sim", "Симулятор CyroTo", DeviceTransportFamily.Virtual),
+        new("sim", "CyroTo Simulator", DeviceTransportFamily.Virtual),
         new("sfptotal", "SFP_Total", DeviceTransportFamily.Serial),
         new("whistle", "SFPTotal Whistle", DeviceTransportFamily.Serial),
         new("ch347", "CH347", DeviceTransportFamily.Usb),

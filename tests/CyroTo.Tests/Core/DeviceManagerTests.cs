@@ -18,7 +18,7 @@ public class DeviceManagerTests
         Assert.Throws<HardwareException>(() => devices.RequireActive());
 
         var info = await devices.OpenAsync("sim");
-        Assert.Equal(new ProgrammerInfo("sim", "Симулятор CyroTo", TransportKind.Virtual), info);
+        Assert.Equal(new ProgrammerInfo("sim", "CyroTo Simulator", TransportKind.Virtual), info);
         var programmer = devices.RequireActive();
         await programmer.WriteAsync("A2", 0, 0, [0x5A]);
         Assert.Equal(new byte[] { 0x03 }, await programmer.ReadAsync("A0", 0, 0, 1));

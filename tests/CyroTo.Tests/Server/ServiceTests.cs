@@ -73,7 +73,7 @@ public sealed class ServiceTests : IAsyncLifetime
         Assert.Matches("^[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}$|^—$", ident.BodyValue("hwid"));
 
         var device = await client.DeviceAsync();
-        Assert.Equal(("sim", "virtual", "\"Симулятор CyroTo\"", "\"sim-1.0\"", "\"ok\""),
+        Assert.Equal(("sim", "virtual", "\"CyroTo Simulator\"", "\"sim-1.0\"", "\"ok\""),
             (device.BodyValue("kind"), device.BodyValue("transport"), device.BodyValue("model"), device.BodyValue("fw"), device.BodyValue("status")));
 
         Assert.Equal("03", (await client.ReadAsync("A0", 0, 1)).Hex);

@@ -33,7 +33,7 @@ public sealed class AppConfig
 
     /// <summary>The user's application-data folder + CyroToDriver.</summary>
     public static string ConfigDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CyroToDriver");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "CyroToDriver");
 
     private static string FilePath => Path.Combine(ConfigDirectory, "config.json");
 

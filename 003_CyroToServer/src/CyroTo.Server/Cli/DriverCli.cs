@@ -56,9 +56,9 @@ public static class DriverCli
               {programName} help                 this text
               {programName} debug devices        the programmers that can be found
               {programName} debug selftest ID [--write] [--erase] [--report FILE] [--rounds N]
-                                                 the device test (ID: sim, ch347, sfptotal:COM3, ...)
+                                               the device test (ID: sim, ch347, sfptotal:COM3, ...)
               {programName} e DSL-LINE           one DSL command against the configured device (e PING, e IDENT,
-                                                 e READ type=SFP table=A0 offset=0x00 len=16)
+                                               e READ type=SFP table=A0 offset=0x00 len=16)
               {programName} server               the driver service in the foreground until Ctrl+C
               {programName} service status       is a driver service listening (exit 0 yes, 1 no)
             """);
