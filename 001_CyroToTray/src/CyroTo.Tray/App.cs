@@ -29,6 +29,7 @@ public sealed class App : Application
     public static bool LaunchedByAutostart { get; set; }
 
     private readonly Dictionary<Type, Window> _windows = new();
+    private Task _serviceSwitch = Task.CompletedTask;
     private IClassicDesktopStyleApplicationLifetime? _desktop;
     private AppConfig _config = null!;
     private string? _licenseNotice;
@@ -140,9 +141,9 @@ public sealed class App : Application
             return item;
         }
         Item("tray.open", () => ShowMain());
-        var service = Item("tray.stop", () => _ = Server.IsRunning ? Server.StopAsync(byUser: true) : Server.StartAsync());
+        var service = Item("tray.stop", () => _serviceSwitch = SwitchServiceAsync(_serviceSwitch));
         Item("tray.settings", ShowSettings);
-        Item("tray.journal", () => Show(() => new JournalWindow(Server.Journal)));
+        Item("tray.journal", ShowJournal);
         menu.Add(new NativeMenuItemSeparator());
         Item("tray.quit", () => _ = QuitAsync());
         menu.Opening += (_, _) => service.Header = Loc.T(Server.IsRunning ? "tray.stop" : "tray.start");
@@ -153,15 +154,23 @@ public sealed class App : Application
         return tray;
     }
 
+    /// <summary>Start or stop from the tray, after the previous switch has finished: a start must not meet a stop half done.</summary>
+    private async Task SwitchServiceAsync(Task previous)
+    {
+        await previous;
+        if (Server.IsRunning) await Server.StopAsync(byUser: true);
+        else await Server.StartAsync();
+    }
+
     /// <summary>The status window, created again when it was closed.</summary>
     internal MainWindow ShowMain()
     {
         if (Main is null)
         {
             Main = new MainWindow(_config, Server, ShowSettings,
-                () => Show(() => new JournalWindow(Server.Journal)),
+                ShowJournal,
                 () => Show(() => new HelpWindow(Server.Url)),
-                () => Show(() => new LicenseWindow(Server)),
+                ShowLicense,
                 () => CheckUpdatesAsync(interactive: true),
                 () => Show(() => new AboutWindow()),
                 () => Show(() => new DeviceWindow(_config, Server)));
@@ -186,6 +195,10 @@ public sealed class App : Application
         return window;
     }
 
+    private void ShowJournal() => Show(() => new JournalWindow(Server.Journal));
+
+    private void ShowLicense() => Show(() => new LicenseWindow(Server));
+
     private void ShowSettings() => Show(() => new SettingsWindow(_config, ApplySettingsAsync, () => (Server.Devices ?? new DeviceManager()).Discover()));
 
     /// <summary>Saving the settings restarts the service on them and applies the login autostart.</summary>
@@ -204,7 +217,7 @@ public sealed class App : Application
         var token = state.StatusToken;
         Toasts.Show(Loc.T("lic.notice"), $"{Loc.TryGet("j.tier." + state.Tier) ?? state.Tier} · {Loc.TryGet("j.lic." + token) ?? token}",
             Loc.TryGet(state.Tier == "start" && token == "active" ? "lic.about.start" : "lic.about." + token) ?? "", Loc.T("lic.open"),
-            token is "expired" or "revoked" ? Palette.Red : Palette.Green, "license", () => Show(() => new LicenseWindow(Server)));
+            token is "expired" or "revoked" ? Palette.Red : Palette.Green, "license", ShowLicense);
     }
 
     private Task AutoCheckUpdatesAsync() => _config.UpdateCheckEnabled ? CheckUpdatesAsync(interactive: false) : Task.CompletedTask;
@@ -215,6 +228,8 @@ public sealed class App : Application
     /// </summary>
     internal async Task CheckUpdatesAsync(bool interactive)
     {
+        Task Say(string text, MessageKind kind = MessageKind.Info) =>
+            interactive ? MessageDialog.ShowAsync(ShowMain(), Loc.T("update.header"), text, kind) : Task.CompletedTask;
         UpdateCheckResult result;
         try
         {
@@ -222,19 +237,13 @@ public sealed class App : Application
         }
         catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or TaskCanceledException or System.Text.Json.JsonException)
         {
-            if (interactive) await MessageDialog.ShowAsync(ShowMain(), Loc.T("update.header"), Loc.F("update.failed", ex.Message), MessageKind.Warning);
+            await Say(Loc.F("update.failed", ex.Message), MessageKind.Warning);
             return;
         }
         _config.LastUpdateCheckUtc = DateTime.UtcNow;
         _config.Save();
-        if (!result.Available)
-        {
-            if (interactive) await MessageDialog.ShowAsync(ShowMain(), Loc.T("update.header"), Loc.T("update.none"));
-        }
-        else if (result.Blocked)
-        {
-            if (interactive) await MessageDialog.ShowAsync(ShowMain(), Loc.T("update.header"), Loc.F("update.blocked", result.LatestVersion, result.Blocker), MessageKind.Warning);
-        }
+        if (!result.Available) await Say(Loc.T("update.none"));
+        else if (result.Blocked) await Say(Loc.F("update.blocked", result.LatestVersion, result.Blocker), MessageKind.Warning);
         else if (interactive) await OfferUpdateAsync(result);
         else Toasts.Show(Loc.T("update.header"), Loc.F("update.available", result.LatestVersion), result.Notes ?? "", Loc.T("update.show"),
             Palette.Green, "refresh", () => _ = OfferUpdateAsync(result));

@@ -181,12 +181,13 @@ public sealed class DeviceManager : IAsyncDisposable
     private static HardwareException NotFound(string kind) =>
         new($"{Types.First(t => t.Kind == kind).Name}: устройство не найдено (подключено? драйвер/права?)");
 
-    private static IReadOnlyDictionary<string, string> SerialBoards() =>
-        DevicePortFinder.IdentifyPorts(DevicePortFinder.FilterPorts(SerialPort.GetPortNames(), DevicePortFinder.CurrentOs));
+    private static string[] Ports() => DevicePortFinder.FilterPorts(SerialPort.GetPortNames(), DevicePortFinder.CurrentOs);
+
+    private static IReadOnlyDictionary<string, string> SerialBoards() => DevicePortFinder.IdentifyPorts(Ports());
 
     private static string PickPort(bool whistle)
     {
-        var ports = DevicePortFinder.FilterPorts(SerialPort.GetPortNames(), DevicePortFinder.CurrentOs);
+        var ports = Ports();
         return DevicePortFinder.PickPortForKind(whistle, ports, DevicePortFinder.IdentifyPorts(ports))
                ?? throw new HardwareException(whistle ? "Whistle: плата не найдена ни на одном COM-порту" : "SFP_Total: плата не найдена ни на одном COM-порту");
     }

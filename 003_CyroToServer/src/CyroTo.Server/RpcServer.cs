@@ -56,7 +56,9 @@ public sealed class RpcServer(DeviceManager devices, DriverState state)
             var path = context.Request.Url?.AbsolutePath ?? "/";
             if (path == "/dsl" && context.Request.IsWebSocketRequest)
             {
-                await DslAsync((await context.AcceptWebSocketAsync(null)).WebSocket, ct);
+                // Disposing aborts the socket, so a client never waits on a session that ended (service stop, failure).
+                using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+                await DslAsync(socket, ct);
                 return;
             }
             var (status, type, body) = path switch
