@@ -77,15 +77,7 @@ public sealed class DriverState
     /// <summary>Drops the device and looks for it again; true when one is open afterwards.</summary>
     public async Task<bool> RescanDeviceAsync(CancellationToken ct = default)
     {
-        await _io.WaitAsync(ct);
-        try
-        {
-            await CloseDeviceAsync(ct);
-        }
-        finally
-        {
-            _io.Release();
-        }
+        await IoAsync(() => CloseDeviceAsync(ct), ct);
         await DetectAsync(ct);
         return _devices.Active is not null;
     }
@@ -158,10 +150,7 @@ public sealed class DriverState
             .Append(family switch { DeviceTransportFamily.Usb => "usb", DeviceTransportFamily.Serial => "serial", _ => "virtual" });
         if (active.Status is { } source)
         {
-            DeviceStatusInfo status;
-            await _io.WaitAsync(ct);
-            try { status = await source.GetDeviceStatusAsync(ct); }
-            finally { _io.Release(); }
+            var status = await IoAsync(() => source.GetDeviceStatusAsync(ct), ct);
             if (status.Status is not null) reply.Append("\nfw ").Append(Quote(status.Status));
             if (status.Detail is not null) reply.Append("\nstatus ").Append(Quote(status.Detail));
         }
@@ -175,17 +164,12 @@ public sealed class DriverState
             return Err("BADARG", "usage: SET device.id KIND_OR_ID");
         _config.DefaultDeviceId = tokens[2];
         _save?.Invoke(_config);
-        await _io.WaitAsync(ct);
-        try
+        await IoAsync(async () =>
         {
             await CloseDeviceAsync(ct);
             await OpenDeviceAsync(tokens[2], ct);
             await ReadModuleAsync(ct);
-        }
-        finally
-        {
-            _io.Release();
-        }
+        }, ct);
         return "+OK SET device.id=" + _devices.Active!.Info.Id;
     }
 
@@ -222,24 +206,13 @@ public sealed class DriverState
         return reply;
     }
 
-    private async Task<byte[]> ReadBankAsync(string bank, int offset, int length, CancellationToken ct)
-    {
-        await _io.WaitAsync(ct);
-        try
-        {
-            return await _devices.RequireActive().ReadAsync(bank, 0, offset, length, ct);
-        }
-        finally
-        {
-            _io.Release();
-        }
-    }
+    private Task<byte[]> ReadBankAsync(string bank, int offset, int length, CancellationToken ct) =>
+        IoAsync(() => _devices.RequireActive().ReadAsync(bank, 0, offset, length, ct), ct);
 
     private async Task DetectAsync(CancellationToken ct)
     {
         if (_devices.IsBusy) return;
-        await _io.WaitAsync(ct);
-        try
+        await IoAsync(async () =>
         {
             if (_devices.Active is null)
             {
@@ -249,12 +222,18 @@ public sealed class DriverState
                 catch (HardwareException) { return; }
             }
             await ReadModuleAsync(ct);
-        }
-        finally
-        {
-            _io.Release();
-        }
+        }, ct);
     }
+
+    /// <summary>Device I/O one at a time: detection, DEVICE, SET and reads never cross on the bus.</summary>
+    private async Task<T> IoAsync<T>(Func<Task<T>> io, CancellationToken ct)
+    {
+        await _io.WaitAsync(ct);
+        try { return await io(); }
+        finally { _io.Release(); }
+    }
+
+    private Task IoAsync(Func<Task> io, CancellationToken ct) => IoAsync(async () => { await io(); return true; }, ct);
 
     private async Task OpenDeviceAsync(string id, CancellationToken ct)
     {
@@ -284,10 +263,8 @@ public sealed class DriverState
         }
         catch (HardwareException ex)
         {
-            await _devices.CloseAsync(ct);
-            _module = null;
+            await CloseDeviceAsync(ct);
             _journal?.Add(JournalLevel.Warning, "ev.device.lost", active.Info.Id, ex.Message);
-            Changed();
             return;
         }
         if (module == _module) return;
