@@ -48,6 +48,18 @@ public class CliTests
     }
 
     [Fact]
+    public async Task A_usb_programmer_that_is_not_there_is_refused_and_the_service_still_answers()
+    {
+        SimConfig();
+        var (code, output) = await RunAsync("e", "SET", "device.id", "ch347");
+        Assert.Equal(1, code);
+        Assert.StartsWith("-ERR HW \"CH347: устройство не найдено", output);
+        (code, output) = await RunAsync("e", "PING");
+        Assert.Equal(0, code);
+        Assert.StartsWith("+OK PONG state=nodevice", output);
+    }
+
+    [Fact]
     public async Task Selftest_of_the_simulator_passes_writes_and_restores_and_reports()
     {
         SimConfig();

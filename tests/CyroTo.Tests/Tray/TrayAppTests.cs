@@ -154,6 +154,7 @@ public class TrayAppTests
         {
             var check = app.CheckUpdatesAsync(interactive: true);
             var ask = await WindowAsync<MessageDialog>(d => d.Title == "Version 9.9.9 is available");
+            Assert.All(ask.GetLogicalDescendants().OfType<TextBlock>(), t => Assert.True(t.TranslatePoint(new Point(t.Bounds.Width, 0), ask)!.Value.X <= ask.Bounds.Width));
             Click(ask.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault));
             var said = await WindowAsync<MessageDialog>(d => Texts(d).Contains("This is a simulated release: nothing is installed."));
             Click(said.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault));

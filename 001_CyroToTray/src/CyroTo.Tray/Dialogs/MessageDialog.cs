@@ -34,9 +34,8 @@ public sealed class MessageDialog : Window
         var sub = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         var right = new StackPanel { Spacing = 0, Children = { text, sub } };
 
-        var body = new StackPanel
+        var body = new DockPanel
         {
-            Orientation = Orientation.Horizontal,
             Children = { icon, right },
         };
 
