@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Text;
 using CyroTo.Core;
 using CyroTo.Core.Config;
+using CyroTo.Core.Devices.Bridges;
 using CyroTo.Core.Licensing;
 using CyroTo.Server;
 using CyroTo.Server.Dsl;
@@ -18,7 +19,8 @@ public sealed class ServiceTests : IAsyncLifetime
     private readonly CancellationTokenSource _stop = new();
     private readonly OperationJournal _journal = new(50);
     private readonly AppConfig _config = new() { DefaultDeviceId = "sim", PortDetect = false };
-    private readonly DeviceManager _devices = new(new FakeUsbWorld(), new FakeUsbWorld());
+    private static readonly FakeUsbWorld World = new();
+    private readonly DeviceManager _devices = new(World, World);
     private readonly List<AppConfig> _saved = [];
     private DriverState _state = null!;
     private Task _run = Task.CompletedTask;
@@ -133,6 +135,11 @@ public sealed class ServiceTests : IAsyncLifetime
         Assert.Equal("BADARG", Code(await client.JobAsync("99")));
         Assert.Equal("UNKNOWN", Code(await client.SendAsync("FLASH everything")));
         Assert.Equal("HW", Code(await client.SendAsync("SET device.id cp2112")));
+        var busy = new FakeModule { WriteCycleNacks = 1000 };
+        _ = busy.Start(0xA0) && busy.Write(0) && busy.Write(0);
+        busy.Stop();
+        World.Usb[(Cp210xI2cBus.VendorId, Cp210xI2cBus.ProductId)] = () => new FakeCp210x(busy);
+        Assert.Equal("NODEVICE", Code(await client.SendAsync("SET device.id cp210x")));
 
         Assert.Equal("NODEVICE", Code(await client.DeviceAsync()));
         Assert.Equal("nodevice", (await client.PingAsync()).Field("state"));

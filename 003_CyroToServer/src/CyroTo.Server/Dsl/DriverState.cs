@@ -170,7 +170,7 @@ public sealed class DriverState
             await OpenDeviceAsync(tokens[2], ct);
             await ReadModuleAsync(ct);
         }, ct);
-        return "+OK SET device.id=" + _devices.Active!.Info.Id;
+        return _devices.Active is { } active ? "+OK SET device.id=" + active.Info.Id : NoDevice();
     }
 
     private async Task<string> ReadAsync(Dictionary<string, string> args, CancellationToken ct)
