@@ -178,7 +178,7 @@ internal sealed class FakeFtdiMpsse(FakeModule module) : IUsbBulkDevice
                 case 0x86: i += 2; break;
                 case 0x80:
                     bool scl = (d[i] & 1) != 0, sda = (d[i + 1] & 2) == 0 || (d[i] & 2) != 0;
-                    if (scl && _sda && !sda) _start = true;
+                    if (scl && _scl && _sda && !sda) _start = true;
                     if (scl && _scl && !_sda && sda) module.Stop();
                     (_scl, _sda) = (scl, sda);
                     i += 2;

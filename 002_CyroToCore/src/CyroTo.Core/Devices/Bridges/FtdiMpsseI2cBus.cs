@@ -132,8 +132,8 @@ public sealed class FtdiMpsseI2cBus : II2cBus
 
     private void Start()
     {
-        // SDA→0 (и оба в выходе), затем SCL→0.
-        _usb.BulkWrite(EndpointOut, [SetDataBitsLow, 0b0000_0001, 0b0000_0011, SetDataBitsLow, 0b0000_0000, 0b0000_0011]);
+        // SDA→1, SCL→1 (и оба в выходе; для повторного старта), затем SDA→0, затем SCL→0.
+        _usb.BulkWrite(EndpointOut, [SetDataBitsLow, 0b0000_0011, 0b0000_0011, SetDataBitsLow, 0b0000_0001, 0b0000_0011, SetDataBitsLow, 0b0000_0000, 0b0000_0011]);
     }
 
     private void Stop()
