@@ -19,12 +19,14 @@ public sealed class ServiceTests : IAsyncLifetime
     private readonly CancellationTokenSource _stop = new();
     private readonly OperationJournal _journal = new(50);
     private readonly AppConfig _config = new() { DefaultDeviceId = "sim", PortDetect = false };
-    private static readonly FakeUsbWorld World = new();
-    private readonly DeviceManager _devices = new(World, World);
+    private readonly FakeUsbWorld _world = new();
+    private readonly DeviceManager _devices;
     private readonly List<AppConfig> _saved = [];
     private DriverState _state = null!;
     private Task _run = Task.CompletedTask;
     private int _port;
+
+    public ServiceTests() => _devices = new(_world, _world);
 
     internal static int FreePort()
     {
@@ -138,7 +140,7 @@ public sealed class ServiceTests : IAsyncLifetime
         var busy = new FakeModule { WriteCycleNacks = 1000 };
         _ = busy.Start(0xA0) && busy.Write(0) && busy.Write(0);
         busy.Stop();
-        World.Usb[(Cp210xI2cBus.VendorId, Cp210xI2cBus.ProductId)] = () => new FakeCp210x(busy);
+        _world.Usb[(Cp210xI2cBus.VendorId, Cp210xI2cBus.ProductId)] = () => new FakeCp210x(busy);
         Assert.Equal("NODEVICE", Code(await client.SendAsync("SET device.id cp210x")));
 
         Assert.Equal("NODEVICE", Code(await client.DeviceAsync()));
