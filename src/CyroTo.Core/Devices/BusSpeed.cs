@@ -22,7 +22,7 @@ public static class BusSpeed {
     ];
 
     /// Which control this device gets. By driver id, never by position.
-    public static BusSpeedKind KindOf(string? deviceId) => deviceId == null || string.IsNullOrWhiteSpace(deviceId)
+    public static BusSpeedKind KindOf(string? deviceId) => string.IsNullOrWhiteSpace(deviceId)
         ? BusSpeedKind.Fixed
         : deviceId.StartsWith("whistle:", StringComparison.OrdinalIgnoreCase) || string.Equals(deviceId, "whistle", StringComparison.OrdinalIgnoreCase)
             ? BusSpeedKind.Whistle

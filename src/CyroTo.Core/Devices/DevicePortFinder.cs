@@ -263,11 +263,11 @@ public static class DevicePortFinder
     internal static string RealPath(string path, Func<string, string?> readLink)
     {
         var parts = new List<string>();
-        var queue = new Stack<string>(path.Split(['/'], StringSplitOptions.RemoveEmptyEntries).Reverse());
+        var pending = new Stack<string>(path.Split(['/'], StringSplitOptions.RemoveEmptyEntries).Reverse());
         int links = 0;
-        while (queue.Count > 0)
+        while (pending.Count > 0)
         {
-            var part = queue.Pop();
+            var part = pending.Pop();
             if (part == ".") continue;
             if (part == "..")
             {
@@ -286,7 +286,7 @@ public static class DevicePortFinder
             if (target.StartsWith('/'))
                 parts.Clear();                    // абсолютная цель — разбираем с корня
             foreach (var t in target.Split(['/'], StringSplitOptions.RemoveEmptyEntries).Reverse())
-                queue.Push(t);
+                pending.Push(t);
         }
         return "/" + string.Join('/', parts);
     }
@@ -509,7 +509,7 @@ public static class DevicePortFinder
         var parts = instance.Split('+');
         if (parts.Length != 3 || parts[2].Length < 2 || parts[2].Contains('&')) return null;
         var serial = parts[2];
-        var device = serial[^1];
-        return device is >= 'A' and <= 'D' ? serial[..^1] : null;
+        var channel = serial[^1];
+        return channel is >= 'A' and <= 'D' ? serial[..^1] : null;
     }
 }

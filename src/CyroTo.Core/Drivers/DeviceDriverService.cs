@@ -43,7 +43,7 @@ public sealed class DeviceDriverService {
         var keysText = Encoding.UTF8.GetString(await FetchBoundedAsync("https://api.cyroto.example/v1/keys", 65_536, ct));
         _trust.UpdateKeyring(keysText);
         var jws = Encoding.UTF8.GetString(await FetchBoundedAsync(CatalogUrl, 131_072, ct));
-        var payload = Jws.Verify(jws, "cbd", _trust.ResolveSig, 131_072);
+        var payload = Jws.Verify(jws, DeviceDriverCatalog.SignatureType, _trust.ResolveSig, 131_072);
         var catalog = JsonSerializer.Deserialize<DeviceDriverCatalog>(payload.Payload, DeviceDriverCatalog.Json) ?? throw new InvalidDataException("Empty driver catalog");
         catalog.Validate(_clock.GetUtcNow()); return catalog;
     }

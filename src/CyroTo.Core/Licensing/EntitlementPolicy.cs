@@ -33,7 +33,7 @@ public static class EntitlementPolicy
         _ => false,
     };
 
-    /// <summary>Права тира «term»: лицензия не тира «start» в статусе Free, ValidTerm или Suspended.</summary>
+    /// <summary>Права тира «term»: лицензия не тира «start» в статусе Active, Grace или Suspended.</summary>
     public static bool HasTermRights(LicenseState? license) =>
         license is not null
         && !string.Equals(license.Tier, "start", StringComparison.Ordinal)

@@ -98,7 +98,7 @@ public sealed class LicenseAgent
 			call = await _client.CheckinAsync(rec.Jti, rec.Seq, _input().Hw, sendMeta, ct);
 		}
 
-		// same-jti backward-sequence response: server sane-with-lost-DB (design #4)
+		// same-jti backward-sequence response: server sane-with-lost-DB
 		if (call.Cbl is { } seqDoc && seqDoc.Jti == rec.Jti && seqDoc.Seq < rec.Seq) {
 			call = LicenseCall.Unreachable("license-sequence");
 		}
@@ -110,7 +110,7 @@ public sealed class LicenseAgent
 			return offState;
 		}
 
-		// design #4: empty checkin echo carries no license — keep the cached one,
+		// an empty checkin echo carries no license — keep the cached one,
 		// only the checkin time moves
 		var updated = call.Cbl is null
 			? rec with { LastCheckinUtc = _clock().ToUnixTimeSeconds() }
@@ -230,7 +230,7 @@ public sealed class LicenseAgent
 		}
 	}
 
-	/// <summary>Adapter state for the current cache (design 10.3 no-progression).
+	/// <summary>Adapter state for the current cache (no progression).
 	/// Unverifiable/shadowed cache = genuine Start.</summary>
 	public LicenseState CurrentState()
 	{

@@ -9,7 +9,7 @@ public enum LicenseStatus
     Grace,
     Expired,
     Revoked,
-    /// <summary>Локальное состояние оператора (???; LICENSE.md §15): материал верен, лицензия приостановлена; не общесетевой запрет.</summary>
+    /// <summary>Локальное состояние оператора (LICENSE.md §15): материал верен, лицензия приостановлена; не общесетевой запрет.</summary>
     Suspended,
 }
 

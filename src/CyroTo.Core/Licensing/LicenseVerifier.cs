@@ -6,7 +6,7 @@ namespace CyroTo.Core.Licensing;
 /// <summary>Проверитель лицензии (и офлайн-лицензии/продления): общая непробиваемая проверка обеих форм.</summary>
 public static class LicenseVerifier
 {
-    /// <summary>Полная проверка JWS cbl: подпись, kid, payload/term/chk, привязка к установке и железу (см. 03 §5.3.2, C.1).</summary>
+    /// <summary>Полная проверка JWS cbl: подпись, kid, payload/term/chk, привязка к установке и железу.</summary>
     public static CblLicense Verify(string jws, LicenseTrust trust, string installId, HwComponents hardware, ReadOnlySpan<byte> stateKey)
     {
         var res = Jws.Verify(jws, "cbl", trust.ResolveLic, 16384);

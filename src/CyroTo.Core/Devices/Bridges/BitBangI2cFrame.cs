@@ -101,7 +101,7 @@ public sealed class BitBangI2cFrame
         return null;
     }
 
-    private const int SamplesPerBit = 5;
+    internal const int SamplesPerBit = 5;
 
     /// <summary>Один такт: SCL вниз, SDA = бит, SCL вверх два сэмпла, SCL вниз; возвращает сэмпл чтения.</summary>
     private int Bit(bool sda)

@@ -52,7 +52,7 @@ public sealed class FtdiMpsseI2cBus : II2cBus
         _usb.ControlTransfer(CtrlType, SioReset);                                // reset
         _usb.ControlTransfer(CtrlType, SioSetLatency, 2);                        // latency timer 2 мс
         _usb.ControlTransfer(CtrlType, SioSetBitmode, 0x00);                     // сброс бит-режима
-        _usb.ControlTransfer(CtrlType, SioSetBitmode, (ushort)((BitmodeMpsse << 8) | 0x00));
+        _usb.ControlTransfer(CtrlType, SioSetBitmode, (BitmodeMpsse << 8) | 0x00);
         var div = Divisor(_speed);
         var init = new List<byte>
         {
@@ -85,7 +85,7 @@ public sealed class FtdiMpsseI2cBus : II2cBus
 
     private static ushort Divisor(I2cSpeed speed)
     {
-        var khz = speed switch
+        var hz = speed switch
         {
             I2cSpeed.Low20k => 20_000,
             I2cSpeed.Standard100k => 100_000,
@@ -94,7 +94,7 @@ public sealed class FtdiMpsseI2cBus : II2cBus
             _ => 100_000,
         };
         // 3-фазная передача без DIV5: f = 60 МГц / ((1 + divisor) × 3).
-        return (ushort)Math.Clamp((int)Math.Round(60_000_000.0 / (3 * khz)) - 1, 0, 0xFFFF);
+        return (ushort)Math.Clamp((int)Math.Round(60_000_000.0 / (3 * hz)) - 1, 0, 0xFFFF);
     }
 
     public Task WriteAsync(byte address7, ReadOnlyMemory<byte> data, CancellationToken ct = default)

@@ -79,7 +79,7 @@ public sealed class WhistleSyncI2cBus : II2cBus
     }
 
     /// <summary>Частота выборки порта: пять сэмплов на такт SCL.</summary>
-    internal static int SampleRate(int sclKhz) => sclKhz * 1000 * 5;
+    internal static int SampleRate(int sclKhz) => sclKhz * 1000 * BitBangI2cFrame.SamplesPerBit;
 
     public Task WriteAsync(byte address7, ReadOnlyMemory<byte> data, CancellationToken ct = default)
     {

@@ -11,12 +11,12 @@ public static class SfpTotalCommands
     /// Фраза чтения: <c>r&lt;таб&gt;&lt;SS&gt;&lt;A&gt;&lt;смещ&gt;&lt;дл-1&gt;</c>;
     /// длину кодирует count−1, все поля — в шестнадцатеричном виде.
     /// </summary>
-    public static string BuildRead(SfpTotalType type, byte deviceAddr, byte additional,
+    public static string BuildRead(SfpTotalType type, byte deviceAddr, byte page,
         byte offset, int count)
     {
         if (count is < 1 or > 256)
             throw new ArgumentOutOfRangeException(nameof(count), "Длина 1..256");
-        return $"r{(int)type}{deviceAddr:X2}{additional:X2}{offset:X2}{count - 1:X2}";
+        return $"r{(int)type}{deviceAddr:X2}{page:X2}{offset:X2}{count - 1:X2}";
     }
 
     /// <summary>
@@ -24,7 +24,7 @@ public static class SfpTotalCommands
     /// &lt;дл-1&gt;</c> + данные слитно. <c>W</c> — с проверочным чтением,
     /// <c>w</c> — без него.
     /// </summary>
-    public static string BuildWrite(SfpTotalType type, byte deviceAddr, byte additional,
+    public static string BuildWrite(SfpTotalType type, byte deviceAddr, byte page,
         byte offset, ReadOnlyMemory<byte> data, bool readBack)
     {
         var length = data.Length;
@@ -32,7 +32,7 @@ public static class SfpTotalCommands
             throw new ArgumentOutOfRangeException(nameof(data), "Длина данных 1..256");
         var sb = new StringBuilder();
         sb.Append(readBack ? 'W' : 'w').Append((int)type)
-            .Append(deviceAddr.ToString("X2")).Append(additional.ToString("X2"))
+            .Append(deviceAddr.ToString("X2")).Append(page.ToString("X2"))
             .Append(offset.ToString("X2")).Append((length - 1).ToString("X2"));
         foreach (var b in data.Span) sb.Append(b.ToString("X2"));
         return sb.ToString();

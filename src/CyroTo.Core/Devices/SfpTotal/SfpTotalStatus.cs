@@ -9,7 +9,7 @@ namespace CyroTo.Core.Devices.SfpTotal;
 /// </summary>
 public static class SfpTotalStatus
 {
-    private static readonly (string Active, string High, TransceiverKind Kind)[] Slots =
+    private static readonly (string Short, string ModAbs, TransceiverKind Kind)[] Slots =
     [
         ("GBIC :", "[GBIC]:", TransceiverKind.Gbic),
         ("SFP  :", "[SFP]:", TransceiverKind.Sfp),
@@ -22,19 +22,19 @@ public static class SfpTotalStatus
     {
         if (string.IsNullOrEmpty(response))
             return null;
-        var highForm = response.Contains("MOD_ABS=", StringComparison.OrdinalIgnoreCase);
+        var modAbsForm = response.Contains("MOD_ABS=", StringComparison.OrdinalIgnoreCase);
         var anyRecognized = false;
         foreach (var raw in response.Split('\n'))
         {
             var line = raw.TrimEnd('\r');
-            foreach (var (active, high, kind) in Slots)
+            foreach (var (shortMarker, modAbsMarker, kind) in Slots)
             {
-                var marker = highForm ? high : active;
+                var marker = modAbsForm ? modAbsMarker : shortMarker;
                 if (!line.StartsWith(marker, StringComparison.Ordinal))
                     continue;
                 anyRecognized = true;
                 char flag;
-                if (highForm)
+                if (modAbsForm)
                 {
                     var m = line.IndexOf("MOD_ABS=", StringComparison.OrdinalIgnoreCase);
                     flag = m >= 0 && m + 8 < line.Length ? line[m + 8] : '1';
