@@ -173,8 +173,8 @@ public class TrayAppTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "CyroTo.sln"))) root = Path.GetDirectoryName(root)!;
-        var keys = new[] { "001_CyroToTray", "003_CyroToServer" }
-            .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part, "src"), "*.cs", SearchOption.AllDirectories))
+        var keys = new[] { Path.Combine("001_CyroToTray", "src"), Path.Combine("src", "CyroTo.Server") }
+            .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part), "*.cs", SearchOption.AllDirectories))
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), "\"([a-z][a-zA-Z0-9]*(?:\\.[a-zA-Z0-9]+)+)\"").Select(m => m.Groups[1].Value))
             .Where(key => !Regex.IsMatch(key, "\\.(dll|png|svg|json|desktop|plist|txt|id)$|^(device\\.id|ev\\.)$"))
             .Concat(Enum.GetValues<LicenseStatus>().SelectMany(s => new[] { "j.lic.", "lic.about." }.Select(p => p + new LicenseState("pro", s, "anon", null, false, false, null).StatusToken)))
