@@ -85,7 +85,7 @@ internal static class SelfTest
             r.Line($"Тип модуля: {SlotName(kind)} ({(paged ? "страничная карта A0h, SFF-8636/CMIS" : "A0h + A2h, SFF-8472")})");
 
             r.Title("3. Чтение основных страниц");
-            var pages = new List<(string Region, int Page, int Offset, int Len, string Name, (int First, int Last)?)>
+            var pages = new List<(string Region, int Page, int Offset, int Len, string Name, (int First, int Last)? Volatile)>
             {
                 ("A0", 0, 0, 256, paged ? "A0h, нижняя + страница 00h" : "A0h",
                     paged ? (2, 127) : null),
@@ -107,7 +107,7 @@ internal static class SelfTest
                         var d = await p.ReadAsync(pg.Region, pg.Page, pg.Offset, pg.Len);
                         times.Add(sw.ElapsedMilliseconds);
                         if (first is null) first = d;
-                        else diffs += CountDiffs(first, d, pg.Offset, pg.Item6);
+                        else diffs += CountDiffs(first, d, pg.Offset, pg.Volatile);
                     }
                 }
                 catch (HardwareException ex)
@@ -119,7 +119,7 @@ internal static class SelfTest
                 }
                 dumps[pg.Region + "/" + pg.Page] = first!;
                 var timing = $"{rounds}× по {pg.Len} Б, {times.Min()}–{times.Max()} мс";
-                if (diffs == 0) r.Ok($"{pg.Name}: {timing}, повторы совпадают{(pg.Item6 is null ? "" : $" (изменчивые {pg.Item6.Value.First}–{pg.Item6.Value.Last} не сравниваются)")}");
+                if (diffs == 0) r.Ok($"{pg.Name}: {timing}, повторы совпадают{(pg.Volatile is null ? "" : $" (изменчивые {pg.Volatile.Value.First}–{pg.Volatile.Value.Last} не сравниваются)")}");
                 else r.Fail($"{pg.Name}: {timing}, расхождений между повторами: {diffs} Б");
                 if (pg.Region == "A0" && pg.Page == 0)
                     r.Line($"Модуль: {Ascii(first!, paged ? 148 : 20, 16)} {Ascii(first!, paged ? 168 : 40, 16)} SN {Ascii(first!, paged ? 196 : 68, 16)}");
@@ -143,9 +143,9 @@ internal static class SelfTest
                     sw.Restart();
                     var big = await p.ReadAsync(bank, 0, 0, 256);
                     var t256 = sw.ElapsedMilliseconds;
-                    var volatileAttr = pages.First(x => x.Region == bank && x.Page == 0).Item6;
-                    var joined = CountDiffs(lo.Concat(hi).ToArray(), big, 0, volatileAttr);
-                    var diffs256 = CountDiffs(full, big, 0, volatileAttr);
+                    var volatileRange = pages.First(x => x.Region == bank && x.Page == 0).Volatile;
+                    var joined = CountDiffs(lo.Concat(hi).ToArray(), big, 0, volatileRange);
+                    var diffs256 = CountDiffs(full, big, 0, volatileRange);
                     var rateLine = $"128 Б: {tLo} + {tHi} мс, 256 Б: {t256} мс ({Rate(256, t256)})";
                     if (joined == 0 && diffs256 == 0)
                         r.Ok($"{bank}h: {rateLine}; 2×128 = 256 = чтение раздела 3");
@@ -160,7 +160,7 @@ internal static class SelfTest
             // прогон A0h 0–255 блоками по 1/8/16/32/64/128/256 Б
             if (dumps.TryGetValue("A0/0", out var a0ref2))
             {
-                var volatileA0 = pages[0].Item6;
+                var volatileA0 = pages[0].Volatile;
                 var row = new List<string>();
                 foreach (var len in new[] { 1, 8, 16, 32, 64, 128, 256 })
                 {
