@@ -173,8 +173,8 @@ public class TrayAppTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "CyroTo.sln"))) root = Path.GetDirectoryName(root)!;
-        var keys = new[] { Path.Combine("001_CyroToTray", "src"), Path.Combine("src", "CyroTo.Server") }
-            .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part), "*.cs", SearchOption.AllDirectories))
+        var keys = new[] { "CyroTo.Tray", "CyroTo.Server" }
+            .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, "src", part), "*.cs", SearchOption.AllDirectories))
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), "\"([a-z][a-zA-Z0-9]*(?:\\.[a-zA-Z0-9]+)+)\"").Select(m => m.Groups[1].Value))
             .Where(key => !Regex.IsMatch(key, "\\.(dll|png|svg|json|desktop|plist|txt|id)$|^(device\\.id|ev\\.)$"))
             .Concat(Enum.GetValues<LicenseStatus>().SelectMany(s => new[] { "j.lic.", "lic.about." }.Select(p => p + new LicenseState("pro", s, "anon", null, false, false, null).StatusToken)))
@@ -184,7 +184,7 @@ public class TrayAppTests
         Assert.Contains("ev.module.in", keys);
         foreach (var code in new[] { "en", "ru" })
         {
-            var table = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(root, "001_CyroToTray", "Assets", "Strings", code + ".json")))!;
+            var table = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(root, "src", "CyroTo.Tray", "Assets", "Strings", code + ".json")))!;
             Assert.Empty(keys.Where(k => !table.ContainsKey(k)));
         }
     }
