@@ -26,7 +26,7 @@ internal static class Icons
     /// <summary>An icon in a size×size box with <paramref name="stroke"/> as its outline.</summary>
     public static Control Create(string name, double size, IBrush stroke)
     {
-        (string[] data, double stroke_width) = Load(name);
+        (string[] data, double strokeWidth) = Load(name);
         var canvas = new Canvas { Width = 24, Height = 24 };
         foreach (string d in data)
         {
@@ -34,7 +34,7 @@ internal static class Icons
             {
                 Data = Geometry.Parse(d),
                 Stroke = stroke,
-                StrokeThickness = stroke_width,
+                StrokeThickness = strokeWidth,
                 StrokeLineCap = PenLineCap.Round,
                 StrokeJoin = PenLineJoin.Round,
             });
