@@ -175,6 +175,7 @@ public class TrayAppTests
         while (!File.Exists(Path.Combine(root, "CyroTo.sln"))) root = Path.GetDirectoryName(root)!;
         var keys = new[] { "CyroTo.Tray", "CyroTo.Server" }
             .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, "src", part), "*.cs", SearchOption.AllDirectories))
+            .Where(file => !Path.GetRelativePath(root, file).Split(Path.DirectorySeparatorChar).Any(dir => dir is "obj" or "bin"))
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), "\"([a-z][a-zA-Z0-9]*(?:\\.[a-zA-Z0-9]+)+)\"").Select(m => m.Groups[1].Value))
             .Where(key => !Regex.IsMatch(key, "\\.(dll|png|svg|json|desktop|plist|txt|id)$|^(device\\.id|ev\\.)$"))
             .Concat(Enum.GetValues<LicenseStatus>().SelectMany(s => new[] { "j.lic.", "lic.about." }.Select(p => p + new LicenseState("pro", s, "anon", null, false, false, null).StatusToken)))
