@@ -483,7 +483,7 @@ public static class DevicePortFinder
     /// <summary>Серийный номер FTDI-платы на COM-порту (Windows): <c>null</c> — не FTDI / узла нет.</summary>
     public static string? FtdiSerialForPort(string? port)
     {
-        if (!OperatingSystem.IsWindows()) return null;
+        if (port is null || !OperatingSystem.IsWindows()) return null;
         try
         {
             using var ftdi = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\FTDIBUS");

@@ -64,7 +64,7 @@ public class BridgeTests
     }
 
     [Fact]
-    public async Task Cp2112_reads_in_61_byte_pieces_writes_and_reports_nack_and_a_lost_channel()
+    public async Task Cp2112_reads_in_61_byte_pieces_writes_cancels_a_failed_transfer_and_reports_nack_and_a_lost_channel()
     {
         var module = new FakeModule { WriteCycleNacks = 2 };
         var chip = new FakeCp2112(module);
@@ -73,6 +73,10 @@ public class BridgeTests
 
         Assert.Contains("NACK", (await Nack(bus)).Message);
         await Assert.ThrowsAsync<HardwareException>(() => bus.WriteReadAsync(0x50, new byte[17], 1));
+        await Assert.ThrowsAsync<HardwareException>(() => bus.WriteAsync(0x50, new byte[62]));
+        chip.Stuck = true;
+        await Assert.ThrowsAsync<HardwareException>(() => bus.WriteReadAsync(0x50, new byte[] { 0 }, 1));
+        Assert.Equal(new byte[] { 0x03 }, await bus.WriteReadAsync(0x50, new byte[] { 0 }, 1));
         chip.Lost = true;
         await Assert.ThrowsAsync<HardwareException>(() => bus.WriteReadAsync(0x50, new byte[] { 0 }, 1));
         await Assert.ThrowsAsync<HardwareException>(() => bus.SetSpeedAsync(I2cSpeed.Fast400k));
@@ -108,6 +112,7 @@ public class BridgeTests
         Assert.Contains("check-3v3-jumper", new RawI2cAccess(bus).HardwareWarnings);
 
         Assert.Contains("NACK", (await Nack(bus)).Message);
+        Assert.True(chip.Idle);
         chip.Mute = true;
         Assert.Contains("статус", (await Assert.ThrowsAsync<HardwareException>(() => bus.WriteReadAsync(0x50, new byte[] { 0 }, 1))).Message);
         chip.Detached = true;

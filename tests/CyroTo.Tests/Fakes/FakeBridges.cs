@@ -78,7 +78,7 @@ internal sealed class FakeCp2112(FakeModule module) : IHidDevice
     private byte[] _read = [];
     private int _readPos;
     private bool _ok;
-    public bool Lost;
+    public bool Lost, Stuck;
 
     public bool SetFeature(byte[] report) => !Lost && report[0] == 0x06;
     public byte[]? GetFeature(byte reportId) => null;
@@ -99,7 +99,10 @@ internal sealed class FakeCp2112(FakeModule module) : IHidDevice
                 module.Stop();
                 break;
             case 0x15:
-                _reports.Enqueue([0x16, 0x02, (byte)(_ok ? 0x05 : 0x00)]);
+                _reports.Enqueue([0x16, (byte)(Stuck ? 0x03 : 0x02), (byte)(_ok ? 0x05 : 0x00)]);
+                break;
+            case 0x17:
+                Stuck &= r[1] != 0x01;
                 break;
             case 0x12:
                 var count = Math.Min(61, Math.Min((r[1] << 8) | r[2], _read.Length - _readPos));
@@ -164,6 +167,7 @@ internal sealed class FakeFtdiMpsse(FakeModule module) : IUsbBulkDevice
     private readonly Queue<byte> _out = new();
     private bool _scl = true, _sda = true, _start, _ack;
     public bool Detached, Mute;
+    public bool Idle => _scl && _sda;
 
     public void Open() { }
     public int ControlTransfer(byte requestType, byte request, ushort value = 0, ushort index = 0, Span<byte> data = default) => 0;

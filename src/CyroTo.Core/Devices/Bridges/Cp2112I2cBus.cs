@@ -68,6 +68,7 @@ public sealed class Cp2112I2cBus : II2cBus
     public Task WriteAsync(byte address7, ReadOnlyMemory<byte> data, CancellationToken ct = default)
     {
         var payload = data.ToArray();
+        if (payload.Length > MaxWriteData) throw new HardwareException($"CP2112: запись ≤ {MaxWriteData} байт за транзакцию");
         return Task.Run(() =>
         {
             ct.ThrowIfCancellationRequested();
@@ -178,5 +179,5 @@ public sealed class Cp2112I2cBus : II2cBus
         return false;
     }
 
-    private void Cancel() => _hid.WriteReport(new byte[] { RptCancel, 0x00, 0x00 });
+    private void Cancel() => _hid.WriteReport(new byte[] { RptCancel, 0x01, 0x00 });
 }

@@ -155,7 +155,10 @@ public sealed class FtdiMpsseI2cBus : II2cBus
         var status = ReadDataByte();
         _usb.BulkWrite(EndpointOut, [SetDataBitsLow, 0b0000_0010, 0b0000_0011]);
         if ((status & 0x01) != 0)
+        {
+            Stop();
             throw new HardwareException("I2C: устройство не подтвердило байт (NACK)");
+        }
     }
 
     private byte ReadByte(bool ackAfter)
