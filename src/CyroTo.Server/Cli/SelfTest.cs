@@ -80,6 +80,10 @@ internal static class SelfTest
                 kind = TransceiverKind.Sfp;
             }
             var paged = IsPaged(kind);
+            // Производитель, PN и SN: SFF-8472 A0h, SFF-8636 страница 00h, CMIS страница 00h.
+            var identityAt = !paged ? (Vendor: 20, Part: 40, Serial: 68)
+                : kind is TransceiverKind.QsfpDd or TransceiverKind.Osfp or TransceiverKind.SfpDd ? (Vendor: 129, Part: 148, Serial: 166)
+                : (Vendor: 148, Part: 168, Serial: 196);
 
             if (p is IModuleTypeAware aware) aware.SetModuleType(SlotName(kind));
             r.Line($"Тип модуля: {SlotName(kind)} ({(paged ? "страничная карта A0h, SFF-8636/CMIS" : "A0h + A2h, SFF-8472")})");
@@ -122,7 +126,7 @@ internal static class SelfTest
                 if (diffs == 0) r.Ok($"{pg.Name}: {timing}, повторы совпадают{(pg.Volatile is null ? "" : $" (изменчивые {pg.Volatile.Value.First}–{pg.Volatile.Value.Last} не сравниваются)")}");
                 else r.Fail($"{pg.Name}: {timing}, расхождений между повторами: {diffs} Б");
                 if (pg.Region == "A0" && pg.Page == 0)
-                    r.Line($"Модуль: {Ascii(first!, paged ? 148 : 20, 16)} {Ascii(first!, paged ? 168 : 40, 16)} SN {Ascii(first!, paged ? 196 : 68, 16)}");
+                    r.Line($"Модуль: {Ascii(first!, identityAt.Vendor, 16)} {Ascii(first!, identityAt.Part, 16)} SN {Ascii(first!, identityAt.Serial, 16)}");
             }
             if (dumps.TryGetValue("A0/0", out var a0ref) && a0ref[0] != ident)
                 r.Fail($"A0[0] в полном чтении (0x{a0ref[0]:X2}) не совпадает с одиночным (0x{ident:X2})");

@@ -87,11 +87,11 @@ public sealed class DriverState
     {
         var tokens = line.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (tokens.Length == 0) return Err("UNKNOWN", "empty command");
-        var args = tokens.Skip(1).Select(t => t.Split('=', 2)).Where(p => p.Length == 2)
-            .ToDictionary(p => p[0].ToLowerInvariant(), p => p[1]);
         var verb = tokens[0].ToUpperInvariant();
         try
         {
+            var args = tokens.Skip(1).Select(t => t.Split('=', 2)).Where(p => p.Length == 2)
+                .ToDictionary(p => p[0].ToLowerInvariant(), p => p[1]);
             return verb switch
             {
                 "PING" => Ping(),

@@ -134,6 +134,7 @@ public sealed class ServiceTests : IAsyncLifetime
         Assert.Equal("BADARG", Code(await client.SendAsync("READ type=SFP table=B0 offset=0x00 len=1")));
         Assert.Equal("BADARG", Code(await client.SendAsync("READ type=SFP table=A0 offset=0xF0 len=32")));
         Assert.Equal("BADARG", Code(await client.SendAsync("READ type=QSFP table=A0 offset=0 len=1")));
+        Assert.Equal("BADARG", Code(await client.SendAsync("READ type=SFP table=A0 table=A2 offset=0 len=1")));
         Assert.Equal("BADARG", Code(await client.JobAsync("99")));
         Assert.Equal("UNKNOWN", Code(await client.SendAsync("FLASH everything")));
         Assert.Equal("HW", Code(await client.SendAsync("SET device.id cp2112")));
