@@ -456,9 +456,12 @@ public sealed class LicenseWindow : Window
             (_linkKey, _linkOk) = DescribeLink(result);
             _linkError = result.Status == AccountLinkStatus.Failed ? result.Reason ?? "?" : null;
 
-            // Привязка обновила лицензию — запрашиваем её сразу
+            // Привязка обновила лицензию — запрашиваем её сразу; сбой запроса привязку не отменяет
             if (result.Status == AccountLinkStatus.Ok)
-                await _server.RequestLicenseAsync();
+            {
+                try { await _server.RequestLicenseAsync(); }
+                catch { /* итог привязки остаётся на экране */ }
+            }
         }
         catch (OperationCanceledException)
         {

@@ -373,8 +373,12 @@ public sealed class MainWindow : Window {
             if (ident.Ok) {
                 _licenseLine = ident.BodyValue("license");
                 _hwid = ident.BodyValue("hwid") ?? "";
+            } else {
+                _genSeen = -1;
             }
-        } catch { }
+        } catch {
+            _genSeen = -1;
+        }
         var device = await _client.DeviceAsync();
         _model = device.Ok ? device.BodyValue("model")?.Trim('"') : null;
     }

@@ -188,6 +188,8 @@ public sealed class ServerHost
     {
         StoppedByUser = false;
         if (IsRunning) return StartOutcome.Started;
+        // A server that died leaves its device manager, detection and licence loop behind: release them first.
+        if (_devices is not null) await StopAsync();
         var cts = new CancellationTokenSource();
         // Common launch path with the CLI: port selection and binding (see ServerLauncher).
         LaunchPlan plan = await ServerLauncher.PrepareAsync(
@@ -253,7 +255,12 @@ public sealed class ServerHost
 
         await ready.Task;
         if (!IsRunning || State != ServerState.Running)
+        {
+            var failed = State;
+            await StopAsync();
+            State = failed;
             return StartOutcome.Failed;
+        }
         Journal.Add(JournalLevel.Success, "ev.service.started", $"{_config.Host}:{plan.Port}");
         return StartOutcome.Started;
     }

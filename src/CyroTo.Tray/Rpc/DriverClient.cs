@@ -58,8 +58,8 @@ public sealed partial class DriverClient : IAsyncDisposable
         var token = match.Groups[1].Value;
 
         var ws = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri($"ws://{host}:{port}/dsl"), ct);
         _ws = ws;
+        await ws.ConnectAsync(new Uri($"ws://{host}:{port}/dsl"), ct);
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         _receiveLoop = Task.Run(() => ReceiveLoopAsync(ws, _cts.Token));
 
@@ -72,6 +72,8 @@ public sealed partial class DriverClient : IAsyncDisposable
         var ws = _ws;
         _ws = null;
         _cts?.Cancel();
+        _cts?.Dispose();
+        _cts = null;
 
         if (ws is not null)
         {
