@@ -61,7 +61,8 @@ public sealed partial class DriverClient : IAsyncDisposable
         _ws = ws;
         await ws.ConnectAsync(new Uri($"ws://{host}:{port}/dsl"), ct);
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        _receiveLoop = Task.Run(() => ReceiveLoopAsync(ws, _cts.Token));
+        var loopToken = _cts.Token;
+        _receiveLoop = Task.Run(() => ReceiveLoopAsync(ws, loopToken));
 
         var hello = await SendAsync("HELLO session=" + token + " proto=1", ct);
         if (!hello.Ok) throw hello.AsError();
